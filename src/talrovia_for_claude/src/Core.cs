@@ -114,6 +114,9 @@ namespace TalroVia.Core
         }
     }
 
+    /// <summary>日志级别：对应 Logger 的 Info/Ok/Warn/Err 四个方法</summary>
+    public enum LogLevel { Info, Ok, Warn, Err }
+
     /// <summary>日志管理：支持后台线程安全写入</summary>
     public static class Logger
     {
