@@ -140,7 +140,9 @@ namespace TalroVia.Core
             Logger.Info("⑤ 拦截 Win11 26H2 启用包（关「获取最新更新」开关 + 锁定目标版本）");
             Reg.Set(Registry.LocalMachine, UxSettings, "IsContinuousInnovationOptedIn", 0, RegistryValueKind.DWord);
             UpdateStatus st = Snapshot();
-            Reg.Set(Registry.LocalMachine, OwnKey, "TargetReleaseVersionInfo", st.TargetVersion, RegistryValueKind.String);
+            // 已保存过（再次关闭、尚未恢复）时不覆盖：此时的锁定是本程序自己写的，不是用户原值
+            if (Reg.Get(Registry.LocalMachine, OwnKey, "TargetReleaseVersionInfo") == null)
+                Reg.Set(Registry.LocalMachine, OwnKey, "TargetReleaseVersionInfo", st.TargetVersion, RegistryValueKind.String);
             int build;
             int.TryParse(Reg.Get(Registry.LocalMachine, NtVersion, "CurrentBuild") as string, out build);
             Reg.Set(Registry.LocalMachine, WuPolicy, "TargetReleaseVersion", 1, RegistryValueKind.DWord);
