@@ -221,10 +221,10 @@ namespace TalroVia
                 UpdateStatus s2 = UpdateCtrl.Snapshot();
                 sb.AppendLine("② 关闭后：暂停=" + s2.PauseExpiry + " | wuauserv=" + s2.WuauservText + " | medic=" + s2.WaaSMedicText + " | DoSvc=" + s2.DoSvcText + " | 组策略=" + s2.PolicyText);
                 sb.AppendLine("   26H2：" + s2.ContinuousInnovationText + " | 目标版本锁定=" + s2.TargetVersionText);
-                bool off26h2 = s2.IsDisabled && (s2.Wuauserv == 4);
-                sb.AppendLine("   关闭判定：" + (off26h2 ? "PASS ✅" : "FAIL ❌") + "（要求 wuauserv=已禁用 且 组策略已禁用自动更新 且「获取最新更新」开关已关）");
-                bool off = s2.ContinuousInnovation == 0 && !string.IsNullOrEmpty(s2.TargetVersion);
-                sb.AppendLine("   26H2 拦截判定：" + (off ? "PASS ✅" : "FAIL ❌") + "（要求「获取最新更新」开关=0 且 已写目标版本锁定）");
+                bool off = s2.IsDisabled && (s2.Wuauserv == 4);
+                sb.AppendLine("   关闭判定：" + (off ? "PASS ✅" : "FAIL ❌") + "（要求 wuauserv=已禁用 且 组策略已禁用自动更新 且「获取最新更新」开关已关）");
+                bool off26h2 = s2.ContinuousInnovation == 0 && !string.IsNullOrEmpty(s2.TargetVersion);
+                sb.AppendLine("   26H2 拦截判定：" + (off26h2 ? "PASS ✅" : "FAIL ❌") + "（要求「获取最新更新」开关=0 且 已写目标版本锁定）");
                 sb.AppendLine();
 
                 UpdateCtrl.Restore();
@@ -232,15 +232,15 @@ namespace TalroVia
                 sb.AppendLine("③ 恢复后：暂停=" + s3.PauseExpiry + " | wuauserv=" + s3.WuauservText + " | medic=" + s3.WaaSMedicText + " | DoSvc=" + s3.DoSvcText + " | 组策略=" + s3.PolicyText);
                 sb.AppendLine("   26H2：" + s3.ContinuousInnovationText + " | 目标版本锁定=" + s3.TargetVersionText);
                 // 恢复只能把"已禁用/已暂停"改成默认 3（Manual）——本就不存在"已启用"服务；组策略 NoAutoUpdate 可被清除为"(未设置)"
-                bool on26h2 = (s3.Wuauserv != 4) && !(s3.NoAutoUpdate == 1);
-                sb.AppendLine("   恢复判定：" + (on26h2 ? "PASS ✅" : "FAIL ❌") + "（要求 wuauserv 不再是已禁用 且 组策略已清除）");
-                bool on = (s3.ContinuousInnovation != 0);
+                bool on = (s3.Wuauserv != 4) && !(s3.NoAutoUpdate == 1);
+                sb.AppendLine("   恢复判定：" + (on ? "PASS ✅" : "FAIL ❌") + "（要求 wuauserv 不再是已禁用 且 组策略已清除）");
+                bool on26h2 = (s3.ContinuousInnovation != 0);
                 // 目标版本锁定：还原后若 s1 原先没有旧值(TargetVersion 为空) → 判定应保持空；否则应与初始值一致
                 bool tv_ok = string.IsNullOrEmpty(s1.TargetVersion) ? string.IsNullOrEmpty(s3.TargetVersion) : (s1.TargetVersion == s3.TargetVersion);
-                sb.AppendLine("   26H2 解除判定：" + (on && tv_ok ? "PASS ✅" : "FAIL ❌") + "（要求「获取最新更新」开关已清除；目标版本锁定已还原为用户原值）");
+                sb.AppendLine("   26H2 解除判定：" + (on26h2 && tv_ok ? "PASS ✅" : "FAIL ❌") + "（要求「获取最新更新」开关已清除；目标版本锁定已还原为用户原值）");
                 sb.AppendLine();
 
-                bool allPass = (off26h2 && on26h2 && off && on && tv_ok);
+                bool allPass = (off && on && off26h2 && on26h2 && tv_ok);
                 sb.AppendLine("综合结论：" + (allPass ? "PASS ✅ 关闭与恢复链路均正常（含 26H2 拦截）" : "FAIL ❌ 见上方明细"));
                 sb.AppendLine();
 
